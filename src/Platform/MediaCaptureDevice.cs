@@ -272,8 +272,8 @@ public sealed class MediaCaptureDevice : ICameraDevice, System.IAsyncDisposable
     {
         var quality = config.Quality switch
         {
-            VideoQuality.Low  => VideoEncodingQuality.Vga,
-            VideoQuality.High => VideoEncodingQuality.HD1080p,
+            VideoQuality.Sd   => VideoEncodingQuality.Vga,
+            VideoQuality.Fhd  => VideoEncodingQuality.HD1080p,
             _                 => VideoEncodingQuality.HD720p,
         };
         var profile = MediaEncodingProfile.CreateMp4(quality);

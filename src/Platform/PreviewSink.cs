@@ -11,7 +11,7 @@ namespace RenneLix.Platform {
         /// </summary>
         private volatile Action<byte[], int, int, int>? _frame;
         public bool Wanted => _frame != null;
-        public void Attach(Action<byte[], int, int, int> frame) => _frame = frame;
+        public void Attach(Action<byte[], int, int, int>? frame) => _frame = frame;
         /// <summary>
         /// Runs on the frame thread and receives the caller's buffer directly.
         /// </summary>

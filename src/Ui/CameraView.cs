@@ -485,7 +485,7 @@ public sealed class CameraView : UserControl, IDisposable
             // The sheet closes before the mode switch so no sheet state survives into the other
             // mode.
             CloseSettings();
-            m.SetMode(AppMode.View);
+            m.SetMode(AppMode.Viewer);
         });
         switchMode.HorizontalAlignment = HorizontalAlignment.Stretch;
         switchMode.Margin = new Thickness(0, 16, 0, 0);

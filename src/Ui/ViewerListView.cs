@@ -29,7 +29,7 @@ public sealed class ViewerListView : UserControl, IDisposable
         var menu = Icon("\uE8AB", CameraStrings.SwitchMode, "viewer-menu");
         menu.ContextMenu = new ContextMenu();
         var switchMode = new MenuItem { Header = CameraStrings.SwitchMode };
-        switchMode.Click += (_, _) => _model.SetMode(AppMode.ServeSide);
+        switchMode.Click += (_, _) => _model.SetMode(AppMode.Camera);
         var unpair = new MenuItem { Header = CameraStrings.UnpairBridge };
         unpair.Click += (_, _) => _model.UnpairBridge();
         menu.ContextMenu.Items.Add(switchMode);
