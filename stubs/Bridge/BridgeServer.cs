@@ -80,8 +80,10 @@ public sealed class BridgeServer : IAsyncDisposable
         app.MapPost("/pair", (PairRequest body, HttpContext ctx) => Secure(ctx, () => PairResult(body.Pin)));
         app.MapPost("/heartbeat", (Heartbeat body, HttpContext ctx) => Authorized(ctx, token => Results.Json(Register(token, body, ctx))));
         app.MapGet("/cameras", (HttpContext ctx) => Authorized(ctx, _ => Results.Json(List())));
-        app.MapGet("/cameras/{id}/{what:regex(^(live|segments|clip)$)}", async (string id, string what, HttpContext ctx) =>
-            Token(ctx) == null ? Secure(ctx, Results.Unauthorized) : await RelayAsync(id, what, ctx));
+        app.MapGet("/cameras/{id}/{what}", async (string id, string what, HttpContext ctx) =>
+            what is not ("live" or "segments" or "clip") ? Results.NotFound()
+            : Token(ctx) == null ? Secure(ctx, Results.Unauthorized)
+            : await RelayAsync(id, what, ctx));
         app.MapGet("/bridges", (HttpContext ctx) =>
             ctx.Request.IsHttps || string.IsNullOrWhiteSpace(Bearer(ctx))
                 ? Results.StatusCode(ctx.Request.IsHttps ? 404 : 401)
