@@ -16,6 +16,7 @@ public sealed class CameraAppModel
     private readonly CameraPrefs _prefs;
     private readonly CameraRuntime _runtime;
     private readonly ICoreLog _log;
+    private readonly object _clientLock = new();
     private BridgeConfig? _pending;
     private LanBridgeClient? _client;
     private BridgeConfig? _clientFor;
@@ -213,7 +214,7 @@ public sealed class CameraAppModel
     public async Task<T> CallBridgeAsync<T>(Func<LanBridgeClient, Task<T>> call)
     {
         LanBridgeClient client;
-        lock (Pair)
+        lock (_clientLock)
         {
             BridgeConfig bridge = Bridge.Value ?? throw new InvalidOperationException("no bridge paired");
             if (bridge != _clientFor)
