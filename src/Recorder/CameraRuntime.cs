@@ -81,7 +81,7 @@ public sealed class CameraRuntime
         {
             CameraSettings settings = _prefs.Settings;
             if (Active) await RunDeviceAsync(nowMs, Config(settings));
-            else if (_running) await ShutdownAsync(nowMs);
+            else if (_running || _backoff != 0) await ShutdownAsync(nowMs);
             if (_running) await RecordAsync(nowMs, settings);
             Publish(settings);
             if (Active) await HeartbeatAsync(nowMs, settings);

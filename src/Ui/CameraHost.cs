@@ -19,6 +19,7 @@ public sealed class CameraHost : IDisposable
 
     private readonly ICoreLog _log;
     private Timer? _ticker;
+    private int _ticking;
     private bool _awake;
 
     public CameraHost(string dataDir, bool testSource, ICoreLog log)
@@ -63,6 +64,8 @@ public sealed class CameraHost : IDisposable
 
     private async Task TickAsync()
     {
+        // A tick still waiting on the bridge makes the next ones skip rather than queue up.
+        if (Interlocked.Exchange(ref _ticking, 1) == 1) return;
         try
         {
             await Runtime.TickAsync(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
@@ -70,6 +73,10 @@ public sealed class CameraHost : IDisposable
         catch (Exception e)
         {
             _log.Warn("host", "tick failed", e);
+        }
+        finally
+        {
+            Volatile.Write(ref _ticking, 0);
         }
     }
 
