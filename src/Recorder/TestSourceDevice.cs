@@ -1,3 +1,4 @@
+// Stand-in for a webcam (--test-source): no hardware, a generated pattern; see the class summary.
 using System.IO;
 using RenneLix.Data;
 using RenneLix.Platform;
