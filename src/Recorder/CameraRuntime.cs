@@ -204,7 +204,7 @@ public sealed class CameraRuntime
     /// motion-less ones first, else (and then) the oldest.</summary>
     private void Trim(CameraSettings s)
     {
-        long limit = CameraSettingsWire.Gib(s.Archive) * 1024L * 1024 * 1024;
+        long limit = LimitOf(s);
         List<SegmentFile> all = SegmentFile.List(SegmentsDir);
         long total = all.Sum(f => f.Bytes);
         IEnumerable<SegmentFile> order = all.Where(f => f.Finished);
@@ -227,8 +227,10 @@ public sealed class CameraRuntime
         Recording.Value = _segment != null;
         CurrentSegmentStartMs.Value = _segment != null ? _segmentStart : null;
         BytesUsed.Value = SegmentFile.List(SegmentsDir).Sum(f => f.Bytes);
-        LimitBytes.Value = CameraSettingsWire.Gib(s.Archive) * 1024L * 1024 * 1024;
+        LimitBytes.Value = LimitOf(s);
     }
+
+    private static long LimitOf(CameraSettings s) => CameraSettingsWire.Gib(s.Archive) * 1024L * 1024 * 1024;
 
     /// <summary>Every few seconds while paired: tells the bridge this camera's id, name and port.</summary>
     private async Task HeartbeatAsync(long now, CameraSettings s)
