@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Garvora.Platform;
 using Microsoft.Win32;
 
 namespace RenneLix.Platform;
@@ -12,7 +13,8 @@ public static class CameraAccess
     public static void OpenSettings() =>
         Process.Start(new ProcessStartInfo("ms-settings:privacy-webcam") { UseShellExecute = true });
 
-    /// <summary>Allowed unless the machine or the user denies the camera ("Deny" in the ConsentStore).</summary>
+    /// <summary>Allowed unless the machine or the user denies the camera ("Deny" in the ConsentStore), or,
+    /// while the app runs unpackaged, the user denies it to desktop apps (NonPackaged).</summary>
     public static bool Allowed()
     {
         if (!OperatingSystem.IsWindows()) return false;
@@ -21,13 +23,18 @@ public static class CameraAccess
             foreach (RegistryKey root in new[] { Registry.LocalMachine, Registry.CurrentUser })
             {
                 using RegistryKey? key = root.OpenSubKey(ConsentKey);
-                if (key?.GetValue("Value") is string value && value.Equals("Deny", StringComparison.OrdinalIgnoreCase)) return false;
+                if (Denied(key)) return false;
             }
-            return true;
+            if (WindowsAppPaths.Package().IsPackaged) return true;
+            using RegistryKey? desktop = Registry.CurrentUser.OpenSubKey(ConsentKey + @"\NonPackaged");
+            return !Denied(desktop);
         }
         catch (Exception e) when (e is System.Security.SecurityException or UnauthorizedAccessException or System.IO.IOException)
         {
             return true;
         }
     }
+
+    private static bool Denied(RegistryKey? key) =>
+        key?.GetValue("Value") is string value && value.Equals("Deny", StringComparison.OrdinalIgnoreCase);
 }
