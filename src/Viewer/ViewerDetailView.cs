@@ -142,7 +142,7 @@ public sealed class ViewerDetailView : UserControl, IDisposable
         try
         {
             string path = $"cameras/{Uri.EscapeDataString(_camera.CameraId)}/clip?from={segment.StartMs}&to={segment.StartMs + segment.DurationMs}";
-            await using (Stream clip = await _model.CallBridgeAsync(c => c.OpenStreamAsync(path, _cts.Token)))
+            await using (Stream clip = await _model.CallBridgeAsync(c => c.OpenStreamAsync(path, _cts.Token, untimed: true)))
             await using (FileStream target = File.Create(file))
                 await clip.CopyToAsync(target, _cts.Token);
             _player.Source = new Uri(file);

@@ -61,11 +61,13 @@ public sealed class LanBridgeClient : IDisposable
 
     private readonly HttpClient _http;
     private readonly string? _fingerprint;
+    private readonly TimeSpan _timeout;
     private volatile string? _seen;
 
     public LanBridgeClient(string host, int port, string? fingerprint, string? token, TimeSpan? timeout = null)
     {
         _fingerprint = fingerprint;
+        _timeout = timeout ?? TimeSpan.FromSeconds(10);
         var handler = new SocketsHttpHandler
         {
             SslOptions = { RemoteCertificateValidationCallback = (_, cert, _, _) => Accept(cert) },
@@ -73,7 +75,7 @@ public sealed class LanBridgeClient : IDisposable
         _http = new HttpClient(handler)
         {
             BaseAddress = new UriBuilder("https", host, port).Uri,
-            Timeout = timeout ?? TimeSpan.FromSeconds(10),
+            Timeout = Timeout.InfiniteTimeSpan, // each call sets its own
         };
         if (token != null) _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
     }
@@ -95,10 +97,11 @@ public sealed class LanBridgeClient : IDisposable
         SendAsync(new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent.Create(body, options: Json) },
             async r => (await r.Content.ReadFromJsonAsync<T>(Json, ct))!, ct);
 
-    /// <summary>A streamed body (live stream, clip); the caller disposes the stream.</summary>
-    public async Task<Stream> OpenStreamAsync(string path, CancellationToken ct = default)
+    /// <summary>A streamed body (live stream, clip); the caller disposes the stream. <paramref name="untimed"/>
+    /// waits for the answer until <paramref name="ct"/> ends it (a clip that is cut before it is sent).</summary>
+    public async Task<Stream> OpenStreamAsync(string path, CancellationToken ct = default, bool untimed = false)
     {
-        HttpResponseMessage response = await SendRawAsync(new HttpRequestMessage(HttpMethod.Get, path), ct);
+        HttpResponseMessage response = await SendRawAsync(new HttpRequestMessage(HttpMethod.Get, path), ct, untimed);
         return await response.Content.ReadAsStreamAsync(ct);
     }
 
@@ -108,12 +111,14 @@ public sealed class LanBridgeClient : IDisposable
         return await read(response);
     }
 
-    private async Task<HttpResponseMessage> SendRawAsync(HttpRequestMessage request, CancellationToken ct)
+    private async Task<HttpResponseMessage> SendRawAsync(HttpRequestMessage request, CancellationToken ct, bool untimed = false)
     {
         HttpResponseMessage response;
+        using var timed = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        if (!untimed) timed.CancelAfter(_timeout);
         try
         {
-            using (request) response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
+            using (request) response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timed.Token);
         }
         catch (HttpRequestException e) when (e.InnerException is AuthenticationException && _fingerprint != null && _seen != _fingerprint)
         {
