@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Bridge;
 using Garvora.Device.Bridge;
 using RenneLix.Data;
@@ -60,6 +62,7 @@ public class BridgeTests
         await PairAsync(host, bridge);
         Assert.Null(CameraAppModel.VideoStatusOf(host.Runtime.Bridge.Value));
         await host.Runtime.TickAsync(T0);
+        await host.Runtime.Heartbeat;
         Assert.True(host.Runtime.Bridge.Value.Online);
         Assert.Equal(VideoStatus.Secure, CameraAppModel.VideoStatusOf(host.Runtime.Bridge.Value));
 
@@ -71,7 +74,25 @@ public class BridgeTests
         other.Reconcile();
         await PairAsync(other, bridge);
         await other.Runtime.TickAsync(T0);
+        await other.Runtime.Heartbeat;
         Assert.Equal(VideoStatus.OwnedByOtherDevice, CameraAppModel.VideoStatusOf(other.Runtime.Bridge.Value));
+    }
+
+    [Fact]
+    public async Task ABridgeThatNeverAnswersHoldsUpNoTick()
+    {
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start(); // connections are accepted by the system and never answered
+        using CameraHost host = TestHost.OnCameraScreen();
+        host.Prefs.Bridge = new BridgeConfig("localhost", ((IPEndPoint)silent.LocalEndpoint).Port, "AA", "token");
+        host.Model.SetRecording(true);
+        await host.Runtime.TickAsync(T0).WaitAsync(TimeSpan.FromSeconds(2));
+        Assert.True(host.Runtime.Recording.Value);
+        host.Model.SetRecording(false);
+        await host.Runtime.TickAsync(T0 + CameraHost.TickEveryMs).WaitAsync(TimeSpan.FromSeconds(2));
+        Assert.False(host.Runtime.Recording.Value);
+        Assert.False(host.Runtime.Heartbeat.IsCompleted);
+        silent.Stop();
     }
 
     [Fact]
@@ -81,12 +102,14 @@ public class BridgeTests
         using CameraHost host = TestHost.OnCameraScreen();
         await PairAsync(host, first);
         await host.Runtime.TickAsync(T0);
+        await host.Runtime.Heartbeat;
         Assert.False(host.Model.ShowCertChanged);
         int port = first.Port;
         await first.DisposeAsync();
 
         await using BridgeServer second = await BridgeServer.StartAsync(port, 0, "654321");
         await host.Runtime.TickAsync(T0 + CameraRuntime.HeartbeatEveryMs);
+        await host.Runtime.Heartbeat;
         Assert.True(host.Model.ShowCertChanged);
         Assert.False(host.Runtime.Bridge.Value.Online);
 
@@ -97,6 +120,7 @@ public class BridgeTests
         Assert.Equal(CameraScreenKind.Camera, host.Model.Screen(true));
         Assert.False(host.Model.ShowCertChanged);
         await host.Runtime.TickAsync(T0 + 2 * CameraRuntime.HeartbeatEveryMs);
+        await host.Runtime.Heartbeat;
         Assert.True(host.Runtime.Bridge.Value.Online);
     }
 

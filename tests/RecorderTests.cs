@@ -113,6 +113,20 @@ public class RecorderTests
     }
 
     [Fact]
+    public async Task ARestartDuringTheCountdownStartsAtTheNextTickAndAFailureCountsDownAgain()
+    {
+        var device = new FakeDevice { FailingStarts = 10 };
+        (CameraRuntime runtime, CameraAppModel model) = device.Join();
+        await runtime.TickAsync(0);
+        model.RequestRestart();
+        await runtime.TickAsync(500);
+        Assert.Equal(2, device.Starts);
+        await runtime.TickAsync(1_000);
+        Assert.Equal(2, device.Starts);
+        Assert.Equal(2 * CameraRuntime.FirstRetryMs - 500, runtime.RetryingInMs.Value);
+    }
+
+    [Fact]
     public async Task CaptureSettingsAndRestartRebindButOtherSettingsDoNot()
     {
         var device = new FakeDevice();

@@ -29,6 +29,7 @@ public class ViewerTests
         camera.Model.SetName("Einfahrt");
         await BridgeTests.PairAsync(camera, bridge);
         await camera.Runtime.TickAsync(T0);
+        await camera.Runtime.Heartbeat;
         using CameraHost viewer = await ViewerAsync(bridge);
 
         await viewer.Model.RefreshCamerasAsync();
@@ -65,6 +66,7 @@ public class ViewerTests
         camera.Model.SetRecording(true);
         await camera.Runtime.TickAsync(T0);
         await camera.Runtime.TickAsync(T0 + 60_000);
+        await camera.Runtime.Heartbeat;
         using CameraHost viewer = await ViewerAsync(bridge);
         string id = camera.Prefs.CameraId;
 

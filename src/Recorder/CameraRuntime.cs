@@ -34,6 +34,7 @@ public sealed class CameraRuntime
     private ISegmentRecording? _segment;
     private long _segmentStart;
     private long _nextHeartbeat;
+    private Task _heartbeat = Task.CompletedTask;
     private LanBridgeClient? _client;
     private BridgeConfig? _clientFor;
 
@@ -64,7 +65,10 @@ public sealed class CameraRuntime
     public Observable<Registration> Bridge { get; } = new(new Registration(false, null));
     public Observable<IReadOnlyList<CameraDeviceInfo>> AvailableDevices { get; } = new(Array.Empty<CameraDeviceInfo>());
 
-    /// <summary>Rebinds the device at the next tick.</summary>
+    /// <summary>The last heartbeat sent; done once its answer is applied.</summary>
+    internal Task Heartbeat => _heartbeat;
+
+    /// <summary>Rebinds the device at the next tick, or starts it then during a reconnect countdown.</summary>
     public void RequestRestart() => _restart = true;
 
     /// <summary>The device's failure callback: the next tick stops it and starts it again after a back-off.</summary>
@@ -84,7 +88,8 @@ public sealed class CameraRuntime
             else if (_running || _backoff != 0) await ShutdownAsync(nowMs);
             if (_running) await RecordAsync(nowMs, settings);
             Publish(settings);
-            if (Active) await HeartbeatAsync(nowMs, settings);
+            // One heartbeat at a time, beside the ticks: a bridge that doesn't answer holds none of them up.
+            if (Active && _heartbeat.IsCompleted) _heartbeat = HeartbeatAsync(nowMs, settings);
         }
         finally
         {
@@ -106,7 +111,7 @@ public sealed class CameraRuntime
         }
         if (!_running)
         {
-            if (now < _retryAt)
+            if (now < _retryAt && !_restart)
             {
                 RetryingInMs.Value = _retryAt - now;
                 return;
@@ -149,7 +154,7 @@ public sealed class CameraRuntime
     /// <summary>Waits before the next start: 2 s after the first failure, doubling up to a minute.</summary>
     private void BackOff(long now)
     {
-        _failed = false;
+        _failed = _restart = false;
         _backoff = _backoff == 0 ? FirstRetryMs : Math.Min(_backoff * 2, MaxRetryMs);
         _retryAt = now + _backoff;
         RetryingInMs.Value = _backoff;

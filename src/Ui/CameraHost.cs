@@ -64,7 +64,7 @@ public sealed class CameraHost : IDisposable
 
     private async Task TickAsync()
     {
-        // A tick still waiting on the bridge makes the next ones skip rather than queue up.
+        // A tick still running makes the next ones skip rather than queue up.
         if (Interlocked.Exchange(ref _ticking, 1) == 1) return;
         try
         {
