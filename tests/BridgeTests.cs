@@ -113,6 +113,13 @@ public class BridgeTests
         Assert.True(host.Model.ShowCertChanged);
         Assert.False(host.Runtime.Bridge.Value.Online);
 
+        // Back from a repair whose fingerprint waits drops that pairing and brings the card back as it was.
+        host.Model.RepairBridge();
+        await host.Model.PairBridge("localhost", second.Port, second.Pin);
+        host.Model.CancelRepair();
+        Assert.Equal(new LanPairState(CertChanged: true), host.Model.Pair.Value);
+        Assert.True(host.Model.ShowCertChanged);
+
         host.Model.RepairBridge();
         Assert.Equal(CameraScreenKind.Repair, host.Model.Screen(true));
         Assert.False(host.Model.ShowCertChanged);

@@ -136,10 +136,12 @@ public sealed class CameraAppModel
     public async Task PairBridge(string host, int port, string pin)
     {
         _pending = null;
-        Pair.Value = Pair.Value with { Busy = true, Error = null, Confirm = null };
+        LanPairState busy = Pair.Value with { Busy = true, Error = null, Confirm = null };
+        Pair.Value = busy;
         try
         {
             LanPairResult result = await LanBridgeClient.PairAsync(host, port, pin);
+            if (!ReferenceEquals(Pair.Value, busy)) return; // cancelled meanwhile
             _pending = new BridgeConfig(host, port, result.Fingerprint, result.Token);
             Pair.Value = Pair.Value with { Busy = false, Confirm = result.Fingerprint };
         }
@@ -152,7 +154,7 @@ public sealed class CameraAppModel
                 LanBridgeException { Status: System.Net.HttpStatusCode.TooManyRequests } => CameraStrings.ErrRateLimited,
                 _ => CameraStrings.ErrNetwork,
             };
-            Pair.Value = Pair.Value with { Busy = false, Error = error };
+            if (ReferenceEquals(Pair.Value, busy)) Pair.Value = Pair.Value with { Busy = false, Error = error };
         }
     }
 
@@ -184,7 +186,13 @@ public sealed class CameraAppModel
 
     public void RepairBridge() => Repairing.Value = true;
 
-    public void CancelRepair() => Repairing.Value = false;
+    /// <summary>Drops the repair's pending pairing; the certificate-changed card comes back as it was.</summary>
+    public void CancelRepair()
+    {
+        _pending = null;
+        Pair.Value = Pair.Value with { Busy = false, Confirm = null, Error = null };
+        Repairing.Value = false;
+    }
 
     private void MarkCertChanged()
     {
