@@ -106,7 +106,7 @@ public sealed class CameraServer : IDisposable
             await RespondAsync(stream, "400 Bad Request", "text/plain", "from and to are needed"u8.ToArray());
             return;
         }
-        IReadOnlyList<ClipPlan.Part> parts = ClipPlan.Plan(SegmentFile.List(_segmentsDir).Where(f => f.Finished), from, to);
+        IReadOnlyList<ClipPlan.Part> parts = ClipPlan.Plan(SegmentFile.List(_segmentsDir), from, to);
         if (parts.Count == 0)
         {
             await RespondAsync(stream, "404 Not Found", "text/plain", "no recording in that range"u8.ToArray());
