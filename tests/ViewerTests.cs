@@ -24,24 +24,24 @@ public class ViewerTests
     [Fact]
     public async Task TheCameraListShowsOnlineAndOfflineCamerasAndKeepsItOnAnError()
     {
-        await using BridgeServer bridge = await BridgeServer.StartAsync(0, 0, "123456", onlineFor: TimeSpan.FromMilliseconds(300));
+        await using BridgeServer bridge = await BridgeServer.StartAsync(0, 0, "123456", onlineFor: TimeSpan.FromMilliseconds(500));
         using CameraHost camera = TestHost.OnCameraScreen();
         camera.Model.SetName("Einfahrt");
         await BridgeTests.PairAsync(camera, bridge);
+        using CameraHost viewer = await ViewerAsync(bridge);
         await camera.Runtime.TickAsync(T0);
         await camera.Runtime.Heartbeat;
-        using CameraHost viewer = await ViewerAsync(bridge);
 
         await viewer.Model.RefreshCamerasAsync();
         CameraDto listed = viewer.Model.Viewer.Value.List.Single();
         Assert.Equal((camera.Prefs.CameraId, "Einfahrt", true), (listed.CameraId, listed.Name, listed.Online));
         Assert.Null(CameraAppModel.ViewerBlockOf(listed));
 
-        await Task.Delay(400);
+        await Task.Delay(600);
         await viewer.Model.RefreshCamerasAsync();
         listed = viewer.Model.Viewer.Value.List.Single();
         Assert.False(listed.Online);
-        Assert.InRange(listed.LastSeenMs, 300, 60_000);
+        Assert.InRange(listed.LastSeenMs, 500, 60_000);
 
         await bridge.DisposeAsync();
         await viewer.Model.RefreshCamerasAsync();
