@@ -30,6 +30,7 @@ public sealed class CameraWindow : Window
     private readonly CameraTray _tray;
     private CameraScreenKind? _kind;
     private bool _exiting;
+    private bool _closing;
     private bool _accountReady;
 
     public CameraWindow(CameraHost host, ICoreLog log)
@@ -247,6 +248,8 @@ public sealed class CameraWindow : Window
             _log.Info("window", "окно скрыто в область уведомлений, запись продолжается");
             return;
         }
+        // The window is closing already, so Exit must not call Close again (WPF throws on that).
+        _closing = true;
         Exit();
     }
 
@@ -261,7 +264,10 @@ public sealed class CameraWindow : Window
         _exiting = true;
         (_screen.Content as IDisposable)?.Dispose();
         _tray.Dispose();
-        Close();
+        if (!_closing)
+        {
+            Close();
+        }
         // Shutdown is called explicitly because a hidden tray app may not end when its main window
         // closes.
         Application.Current.Shutdown();
