@@ -132,16 +132,25 @@ public sealed class MediaCaptureDevice : ICameraDevice, System.IAsyncDisposable
                 : StreamingCaptureMode.Video,
             SharingMode       = MediaCaptureSharingMode.ExclusiveControl,
         };
-        await capture.InitializeAsync(settings);
+        try
+        {
+            await capture.InitializeAsync(settings);
 
-        // Failed is hooked only after InitializeAsync succeeds. An initialization error surfaces
-        // as an exception from OpenAsync instead.
-        capture.Failed += OnCaptureFailed;
+            // Failed is hooked only after InitializeAsync succeeds. An initialization error surfaces
+            // as an exception from OpenAsync instead.
+            capture.Failed += OnCaptureFailed;
 
-        await ApplyFormatAsync(capture, config);
+            await ApplyFormatAsync(capture, config);
+        }
+        catch
+        {
+            // The device was opened for exclusive control; release it so a retry can open it.
+            capture.Dispose();
+            throw;
+        }
 
         // State is assigned only after initialization and format selection succeed. If either
-        // throws, _capture stays null, though the new capture is not disposed on that path.
+        // throws, _capture stays null and the new capture is disposed above.
         _config   = config;
         _audio    = config.CaptureAudio;
         _capture  = capture;
