@@ -9,7 +9,6 @@ using RenneLix.Data;
 using RenneLix.Recorder;
 using IOPath = System.IO.Path;
 using Buffer = Windows.Storage.Streams.Buffer;
-using MediaCapability = Windows.Media.Capture.MediaCapture;
 
 namespace RenneLix.Platform;
 
@@ -23,7 +22,7 @@ public sealed class MediaCaptureDevice : ICameraDevice, System.IAsyncDisposable
     private readonly FrameProcessor _frames;
     private readonly ICoreLog       _log;
     private readonly Action<string> _onFailed;
-    private MediaCapability?      _capture;
+    private MediaCapture?         _capture;
     private MediaFrameReader?     _reader;
     private CaptureConfig         _config = null!;
     private bool                  _audio;
@@ -121,7 +120,7 @@ public sealed class MediaCaptureDevice : ICameraDevice, System.IAsyncDisposable
             ?? throw new CameraException(config.DeviceId ?? config.Lens.ToString(),
                 $"Garvora — a camera is not available on this platform.");
 
-        var capture = new MediaCapability();
+        var capture = new MediaCapture();
         var settings = new MediaCaptureInitializationSettings
         {
             VideoDeviceId     = info.Id,
@@ -161,7 +160,7 @@ public sealed class MediaCaptureDevice : ICameraDevice, System.IAsyncDisposable
     /// Picks the record format closest to the configured resolution, then the
     /// lowest frame rate that still reaches the configured one.
     /// </summary>
-    private static async Task ApplyFormatAsync(MediaCapability capture, CaptureConfig config)
+    private static async Task ApplyFormatAsync(MediaCapture capture, CaptureConfig config)
     {
         var (w, h) = CameraSettingsWire.Resolution(config.Quality);
         var want   = CameraSettingsWire.Fps(config.Fps);
@@ -183,7 +182,7 @@ public sealed class MediaCaptureDevice : ICameraDevice, System.IAsyncDisposable
         await capture.VideoDeviceController.SetMediaStreamPropertiesAsync(MediaStreamType.VideoRecord, best);
     }
 
-    private async Task<MediaFrameReader?> OpenReaderAsync(MediaCapability capture)
+    private async Task<MediaFrameReader?> OpenReaderAsync(MediaCapture capture)
     {
         var source = capture.FrameSources.Values
             .Where(s => s.Info.SourceKind == MediaFrameSourceKind.Color)
@@ -324,7 +323,7 @@ public sealed class MediaCaptureDevice : ICameraDevice, System.IAsyncDisposable
         _capture = null;
     }
 
-    private void OnCaptureFailed(MediaCapability sender, MediaCaptureFailedEventArgs e)
+    private void OnCaptureFailed(MediaCapture sender, MediaCaptureFailedEventArgs e)
     {
         _log.Warn("capture", $"MediaCapture.Failed 0x{e.Code:X8} {e.Message}", null);
         _onFailed(e.Message);
