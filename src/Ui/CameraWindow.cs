@@ -125,7 +125,7 @@ public sealed class CameraWindow : Window
     }
 
     /// <summary>Все машины рабочего места видны аккаунту — они же и мосты точки.</summary>
-    private async Task<IReadOnlyList<LanBridgeSuggestion>?> PointBridgesAsync(CancellationToken ct)
+    private async Task<IReadOnlyList<LanBridgeSuggestion>?> AccountBridgesAsync(CancellationToken ct)
     {
         // Any failure gives null, the same as no suggestions; cancellation alone is let through to
         // the caller.
@@ -199,7 +199,7 @@ public sealed class CameraWindow : Window
             CameraScreenKind.Pair => new PairView(m, "", 9101,
                 viewer ? null : m.SkipPairing, onCancel: null,
                 onSwitchMode: () => m.SetMode(viewer ? AppMode.Camera : AppMode.Viewer),
-                suggest: PointBridgesAsync),
+                suggest: AccountBridgesAsync),
             CameraScreenKind.Repair => new PairView(m, m.Bridge.Value?.Host ?? "",
                 m.Bridge.Value?.Port ?? 9101,
                 onSkip: null, onCancel: m.CancelRepair, onSwitchMode: null),
