@@ -327,7 +327,7 @@ public static class CameraStrings
 
     /// <summary>
     /// Schlüssel-Konstanten (C#-Bezeichner der Dotnet-Konvention; die JSON-Keys
-    /// bleiben unverändert — siehe RES001).
+    /// bleiben unverändert).
     /// </summary>
     public static class Keys
     {
