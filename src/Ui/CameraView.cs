@@ -267,7 +267,7 @@ public sealed class CameraView : UserControl, IDisposable
             Formats.Bytes(runtime.BytesUsed.Value), Formats.Bytes(runtime.LimitBytes.Value)));
         Show(_liveText, !runtime.LiveAvailable.Value && runtime.ServiceRunning.Value);
         SetText(_retryText, runtime.RetryingInMs.Value is { } r
-            ? CameraStrings.ReconnectingIn((int)(r / 1000)) : null);
+            ? CameraStrings.ReconnectingIn(r / 1000) : null);
 
         // The button follows the requested state, not the actual Recording value, so it flips at
         // once when clicked while the overlay waits for the recorder.
