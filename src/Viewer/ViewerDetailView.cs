@@ -82,7 +82,7 @@ public sealed class ViewerDetailView : UserControl, IDisposable
     {
         try
         {
-            await using Stream stream = await _model.CallBridgeAsync(c => c.OpenStreamAsync($"cameras/{Uri.EscapeDataString(_camera.CameraId)}/live", _cts.Token));
+            await using Stream stream = await _model.CallBridgeAsync(c => c.OpenStreamAsync(CameraPath("live"), _cts.Token));
             await foreach (byte[] jpeg in MjpegReader.FramesAsync(stream, _cts.Token))
             {
                 var image = new BitmapImage();
@@ -111,7 +111,7 @@ public sealed class ViewerDetailView : UserControl, IDisposable
         try
         {
             List<SegmentFile> segments = await _model.CallBridgeAsync(c =>
-                c.GetJsonAsync<List<SegmentFile>>($"cameras/{Uri.EscapeDataString(_camera.CameraId)}/segments", _cts.Token));
+                c.GetJsonAsync<List<SegmentFile>>(CameraPath("segments"), _cts.Token));
             _segments.Children.Clear();
             if (segments.Count == 0) ArchiveNote(CameraStrings.NoRecordings, null);
             foreach (SegmentFile segment in segments.OrderByDescending(s => s.StartMs))
@@ -141,7 +141,7 @@ public sealed class ViewerDetailView : UserControl, IDisposable
         _clips.Add(file);
         try
         {
-            string path = $"cameras/{Uri.EscapeDataString(_camera.CameraId)}/clip?from={segment.StartMs}&to={segment.StartMs + segment.DurationMs}";
+            string path = CameraPath($"clip?from={segment.StartMs}&to={segment.StartMs + segment.DurationMs}");
             await using (Stream clip = await _model.CallBridgeAsync(c => c.OpenStreamAsync(path, _cts.Token, untimed: true)))
             await using (FileStream target = File.Create(file))
                 await clip.CopyToAsync(target, _cts.Token);
@@ -156,6 +156,9 @@ public sealed class ViewerDetailView : UserControl, IDisposable
         {
         }
     }
+
+    /// <summary>This camera's <paramref name="what"/> on the bridge.</summary>
+    private string CameraPath(string what) => $"cameras/{Uri.EscapeDataString(_camera.CameraId)}/{what}";
 
     private void ArchiveNote(string? text, Exception? error)
     {
