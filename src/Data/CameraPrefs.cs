@@ -18,10 +18,10 @@ public sealed class CameraPrefs
     private readonly string _file;
     private readonly Stored _s;
 
-    private CameraPrefs(string dataDir, Stored stored)
+    private CameraPrefs(string dataDir, string file, Stored stored)
     {
         DataDir = dataDir;
-        _file = Path.Combine(dataDir, "prefs.json");
+        _file = file;
         _s = stored;
     }
 
@@ -40,7 +40,7 @@ public sealed class CameraPrefs
             if (File.Exists(file)) stored = JsonSerializer.Deserialize<Stored>(File.ReadAllText(file), Json);
         }
         catch (JsonException) { }
-        var prefs = new CameraPrefs(dataDir, stored ?? new Stored());
+        var prefs = new CameraPrefs(dataDir, file, stored ?? new Stored());
         // The camera id is made once and kept, so the bridge knows this camera across starts.
         if (prefs._s.CameraId == null) prefs.CameraId = Guid.NewGuid().ToString("N");
         return prefs;
